@@ -500,8 +500,8 @@ namespace Tax_D
                 {
                     sw.WriteLine("V042");
                     sw.WriteLine("ATax-D 2011R1");
-                    // The date uses the current culture's short date format.
-                    sw.WriteLine(DateTime.Now.ToShortDateString());
+                    // The export date is a D field in the current culture's short date format.
+                    sw.WriteLine("D" + DateTime.Now.ToShortDateString());
                     sw.WriteLine("^");
                     
                     foreach (WorkbookEntry w in _entries)
