@@ -445,7 +445,7 @@ namespace Tax_D
                                         {
                                             ReviewEntry(part, box, w, "Wash sale adjustment(g) should be a postive number", "Change adjustment(g) to positive value(less than loss)");
                                         }
-                                        else if (w.adjustment > w.cost - w.saleprice)
+                                        else if (w.saleprice < w.cost && w.adjustment > w.cost - w.saleprice)
                                         {
                                             ReviewEntry(part, box, w, "Adjustment(g) shouldn't be greater than loss", "Change adjustment(g) equal to the loss");
                                         }
