@@ -4,10 +4,9 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using Tax_D;
 using Xunit;
 
-namespace TXF.Tests
+namespace Tax_D.Tests
 {
     /// <summary>
     /// Each test writes a small export to a temp folder. No row here reaches LoadFile's or
@@ -36,14 +35,14 @@ namespace TXF.Tests
             return path;
         }
 
-        private Tax_D.TXF Load(params string[] lines)
+        private TXF Load(params string[] lines)
         {
-            Tax_D.TXF txf = new Tax_D.TXF();
+            TXF txf = new TXF();
             Assert.True(txf.LoadFile(Export(lines)));
             return txf;
         }
 
-        private string[] Write(Tax_D.TXF txf)
+        private string[] Write(TXF txf)
         {
             string path = Path.Combine(_dir, "out.txf");
             _warnings = txf.WriteToTXF(path);
@@ -96,7 +95,7 @@ namespace TXF.Tests
         [Fact]
         public void LoadFile_ReadsRowsUnderTheirMarkers()
         {
-            Tax_D.TXF txf = Load("Header,Description,Code",
+            TXF txf = Load("Header,Description,Code",
                                  "x,\"ABC, Inc\",O,01/05/2026,03/10/2026,100.00,80.00,5.00",
                                  "Box,C,",
                                  "x,DEF,,01/05/2026,03/10/2026,20.00",
@@ -117,7 +116,7 @@ namespace TXF.Tests
         [InlineData("", "0")]
         public void LoadFile_ReadsQuotedAccountingAndEmptyAmounts(string cell, string expected)
         {
-            Tax_D.TXF txf = Load("x,ABC,,01/05/2026,03/10/2026," + cell + "," + cell + "," + cell);
+            TXF txf = Load("x,ABC,,01/05/2026,03/10/2026," + cell + "," + cell + "," + cell);
             decimal amount = decimal.Parse(expected, CultureInfo.InvariantCulture);
             WorkbookEntry w = Assert.Single(txf.Entries);
             Assert.Equal(new[] { amount, amount, amount }, new[] { w.saleprice, w.cost, w.adjustment });
@@ -141,7 +140,7 @@ namespace TXF.Tests
         [InlineData("NL", 100, 80, 5, "It should be a loss", 2)]
         public void LoadFile_FilesRowsThatBreakTheCodeRules(string code, int sale, int cost, int adjust, string reason, int count)
         {
-            Tax_D.TXF txf = Load("x,ABC," + code + ",01/05/2026,03/10/2026," + sale + "," + cost + "," + adjust);
+            TXF txf = Load("x,ABC," + code + ",01/05/2026,03/10/2026," + sale + "," + cost + "," + adjust);
             WorkbookEntry w = Assert.Single(txf.Entries);
             Assert.Equal(reason, w._reviewreason);
             Assert.Equal(count > 0, w._needreview);
@@ -151,7 +150,7 @@ namespace TXF.Tests
         [Fact]
         public void Totals_FollowTheRowsByPart()
         {
-            Tax_D.TXF txf = Load("x,A,,01/05/2026,03/10/2026,100,80,-5",
+            TXF txf = Load("x,A,,01/05/2026,03/10/2026,100,80,-5",
                                  "Part,II",
                                  "x,B,,01/05/2020,03/10/2026,50,70,");
             Assert.Equal(new[] { 150m, 150m, -5m }, new[] { txf.totalproceeds, txf.totalcost, txf.totalgainloss });
@@ -163,7 +162,7 @@ namespace TXF.Tests
         [Fact]
         public void AdjustTotals_FollowsAnEditedRow()
         {
-            Tax_D.TXF txf = Load("x,A,,01/05/2026,03/10/2026,100,80,0");
+            TXF txf = Load("x,A,,01/05/2026,03/10/2026,100,80,0");
             WorkbookEntry w = txf.Entries[0];
             w.saleprice = 90;
             w.cost = 70;
@@ -175,7 +174,7 @@ namespace TXF.Tests
         [Fact]
         public void SetFormat_ReadsAnotherLayout()
         {
-            Tax_D.TXF txf = new Tax_D.TXF();
+            TXF txf = new TXF();
             txf.SetFormat("Short", "Long", "[A]", "[B]", "[C]", "Symbol", 3);
             Assert.True(txf.LoadFile(Export("Symbol,Account,Description", "Long", "[B]", "x,y,ABC,,01/05/2026,03/10/2026,100,80")));
             WorkbookEntry w = Assert.Single(txf.Entries);
@@ -234,7 +233,7 @@ namespace TXF.Tests
         [Fact]
         public void LoadFile_LoadsFiveRowsForAnUnregisteredCopy()
         {
-            Tax_D.TXF txf = Load(Enumerable.Range(1, 6).Select(i => "x,Row" + i + ",,01/05/2026,03/10/2026,10,5").ToArray());
+            TXF txf = Load(Enumerable.Range(1, 6).Select(i => "x,Row" + i + ",,01/05/2026,03/10/2026,10,5").ToArray());
             Assert.Equal(new[] { "Row1", "Row2", "Row3", "Row4", "Row5" }, txf.Entries.Select(w => w.desc));
             Assert.Equal(50m, txf.totalproceeds);
         }
