@@ -526,7 +526,7 @@ namespace Tax_D
                             }
                             else if (box == "C")
                             {
-                                box_recnum = "N673";
+                                box_recnum = "N712";
                             }
                         }
                         else

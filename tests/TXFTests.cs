@@ -194,7 +194,7 @@ namespace Tax_D.Tests
         [Theory]
         [InlineData("Part,I,", "Box,A,", "N321")]
         [InlineData("Part,I,", "Box,B,", "N711")]
-        [InlineData("Part,I,", "Box,C,", "N673")]
+        [InlineData("Part,I,", "Box,C,", "N712")]
         [InlineData("Part,II", "Box,A,", "N323")]
         [InlineData("Part,II", "Box,B,", "N713")]
         [InlineData("Part,II", "Box,C,", "N714")]
