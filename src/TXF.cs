@@ -14,11 +14,14 @@ namespace Tax_D
     class TXF
     {
         private string _name;
+        private string _soc;
+        private WorkbookEntries _entries;
+        private decimal _totalpl;
         /// <summary>
         /// _needreviewentries is keyed by the review reason text, and each key holds the rows
         /// flagged with that reason. Flagged rows also stay in _entries.
         /// </summary>
-        private string _soc;WorkbookEntries _entries;decimal _totalpl;private Dictionary<string, WorkbookEntries> _needreviewentries;
+        private Dictionary<string, WorkbookEntries> _needreviewentries;
         private decimal _totalproceeds;
         private decimal _totalcost;
         private string _partIText;
