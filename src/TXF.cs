@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using System.Windows.Forms;
 using System.IO;
 
@@ -261,10 +260,7 @@ namespace Tax_D
                     chars[i] = '|'; 
              }
 
-            StringBuilder sb = new StringBuilder();
-            sb.Append(chars);
-
-            return sb.ToString().Split('|');
+            return new string(chars).Split('|');
         }
 
         /// <summary>
@@ -335,10 +331,9 @@ namespace Tax_D
                                     }
                                     
                                     decimal sp, cost, adjust;
-                                    string temp = "";
                                     // An accounting-style negative such as (1,234.50) becomes
                                     // -1,234.50. An empty cell counts as 0.
-                                    temp = split[_startingcol + 4].Replace('"', ' ').Replace('(', '-').Replace(')', ' ').Trim();
+                                    string temp = split[_startingcol + 4].Replace('"', ' ').Replace('(', '-').Replace(')', ' ').Trim();
                                     if (temp == "")
                                         temp = "0";
                                     // If the user answers Yes, TryParse has set the value to 0,
@@ -554,9 +549,9 @@ namespace Tax_D
                         sw.WriteLine("D" + w.dateacquired);
                         sw.WriteLine("D" + w.datesold);
 
-                        decimal cost = Convert.ToDecimal(w.cost);
-                        decimal sp = Convert.ToDecimal(w.saleprice);
-                        decimal adjust = Convert.ToDecimal(w.adjustment);
+                        decimal cost = w.cost;
+                        decimal sp = w.saleprice;
+                        decimal adjust = w.adjustment;
 
                         // For these codes the adjustment is folded into cost, and no adjustment
                         // amount is written. With sale 100, cost 80 and adjustment -5, cost is
@@ -608,12 +603,8 @@ namespace Tax_D
                             if (cost - sp < adjust && cost - sp > 0m)
                             {
                                 adjust = Math.Round((cost - sp),2);
-                                StringBuilder sb = new StringBuilder();
-                                sb.AppendFormat("    * Warning: Adjustment is larger than loss, changed to equal, from {0} to {1}", w.adjustment, adjust);
-                                warnings.Add(sb.ToString());
-                                StringBuilder sb2 = new StringBuilder();
-                                sb2.AppendFormat("            Line:  {0},  {1},  {2},  {3},  {4},  {5},  {6}", w.desc, w.code, w.dateacquired, w.datesold, w.saleprice, w.cost, w.adjustment);
-                                warnings.Add(sb2.ToString());
+                                warnings.Add(string.Format("    * Warning: Adjustment is larger than loss, changed to equal, from {0} to {1}", w.adjustment, adjust));
+                                warnings.Add(string.Format("            Line:  {0},  {1},  {2},  {3},  {4},  {5},  {6}", w.desc, w.code, w.dateacquired, w.datesold, w.saleprice, w.cost, w.adjustment));
                             }
                             sw.WriteLine("$" + adjust.ToString("###,##0.00"));
                         }
