@@ -619,9 +619,9 @@ namespace Tax_D
                     sw.Close();
                 }
             }
-            catch (Exception E)
+            catch (Exception ex)
             {
-                MessageBox.Show(E.Message, "Error");
+                MessageBox.Show(ex.Message, "Error");
             }
 
             return warnings;
